@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DraveVio;
+
+public partial class App : Application
+{
+}
