@@ -36,6 +36,7 @@ public sealed class LauncherUpdateTests
         // Up to date.
         Assert.False(await LauncherUpdate.TryApplyAsync(messages.Add, CancellationToken.None));
         Assert.Equal("same launcher", File.ReadAllText(Local));
+        Assert.DoesNotContain("launcher-part.txt", server.Requested);
 
         // The server unreachable.
         server.Dispose();
